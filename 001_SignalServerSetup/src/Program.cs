@@ -1,0 +1,116 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace Signal.ServerSetup;
+
+internal static class Program
+{
+    private const string ServiceName = "SignalServer";
+    private const string DisplayName = "Signal Server";
+    private const int Port = 5080;
+    private const int DiscoveryPort = 41888;
+
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        Application.EnableVisualStyles();
+        var installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), DisplayName);
+        var uninstall = args.Any(a => a.Contains("uninstall", StringComparison.OrdinalIgnoreCase));
+        try
+        {
+            if (uninstall) { Uninstall(installDir); return 0; }
+            Install(installDir);
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Ошибка: " + ex.Message, DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return 1;
+        }
+    }
+
+    private static void Install(string installDir)
+    {
+        StopAndDeleteService();
+        Directory.CreateDirectory(installDir);
+        ExtractServer(installDir);
+
+        var exe = Path.Combine(installDir, "Signal.Server.exe");
+        if (!File.Exists(exe)) throw new FileNotFoundException("После распаковки не найден Signal.Server.exe");
+
+        Netsh("advfirewall", "firewall", "delete", "rule", $"name=Signal {Port}");
+        Netsh("advfirewall", "firewall", "add", "rule", $"name=Signal {Port}", "dir=in", "action=allow", "protocol=TCP", $"localport={Port}");
+        Netsh("advfirewall", "firewall", "delete", "rule", $"name=Signal discovery {DiscoveryPort}");
+        Netsh("advfirewall", "firewall", "add", "rule", $"name=Signal discovery {DiscoveryPort}", "dir=in", "action=allow", "protocol=UDP", $"localport={DiscoveryPort}");
+
+        Sc("create", ServiceName, "binPath=", $"\"{exe}\"", "start=", "auto", "obj=", "LocalSystem", "DisplayName=", DisplayName);
+        Sc("description", ServiceName, "Signal - сервер централизованных уведомлений");
+        Sc("failure", ServiceName, "reset=", "60", "actions=", "restart/5000/restart/5000/restart/5000");
+        Sc("start", ServiceName);
+
+        MessageBox.Show(
+            $"Signal Server {Application.ProductVersion.Split('+')[0]} установлен и запущен как служба Windows.\n\n" +
+            $"Панель управления:  http://localhost:{Port}\n" +
+            $"Для клиентов в сети:  http://<IP-этого-компьютера>:{Port}\n" +
+            $"Пароль по умолчанию:  admin  (смените в Настройках).",
+            "Signal Server — готово", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    private static void Uninstall(string installDir)
+    {
+        StopAndDeleteService();
+        Netsh("advfirewall", "firewall", "delete", "rule", $"name=Signal {Port}");
+        Netsh("advfirewall", "firewall", "delete", "rule", $"name=Signal discovery {DiscoveryPort}");
+        try { if (Directory.Exists(installDir)) Directory.Delete(installDir, true); } catch { }
+        MessageBox.Show("Signal Server удалён.", DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    private static void StopAndDeleteService()
+    {
+        Sc("stop", ServiceName);
+        Thread.Sleep(2000);
+        Sc("delete", ServiceName);
+        Thread.Sleep(1000);
+    }
+
+    private static void ExtractServer(string dest)
+    {
+        using var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("server.zip")
+                      ?? throw new FileNotFoundException("В установщике нет server.zip");
+        using var zip = new ZipArchive(s, ZipArchiveMode.Read);
+        foreach (var entry in zip.Entries)
+        {
+            var name = entry.FullName;
+            // файлы app/ -> в dest/; appsettings.server.json -> в dest/
+            var slash = name.IndexOf('/');
+            if (slash >= 0) name = name[(slash + 1)..];
+            if (string.IsNullOrEmpty(name)) continue;
+            var target = Path.Combine(dest, name.Replace('/', Path.DirectorySeparatorChar));
+            if (entry.FullName.EndsWith("/"))
+            {
+                Directory.CreateDirectory(target);
+                continue;
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            // проигрывание поверх старого файла может быть занято — удалим перед записью
+            try { if (File.Exists(target)) File.Delete(target); } catch { }
+            entry.ExtractToFile(target, overwrite: true);
+        }
+    }
+
+    private static void Netsh(params string[] args) => Run("netsh", args);
+    private static void Sc(params string[] args) => Run("sc.exe", args);
+    private static void Run(string exe, string[] args)
+    {
+        var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        try
+        {
+            using var p = Process.Start(psi);
+            p?.WaitForExit(20000);
+        }
+        catch { }
+    }
+}
