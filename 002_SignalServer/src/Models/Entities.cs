@@ -1,11 +1,5 @@
 namespace Signal.Server.Models;
 
-public enum DisplayMode { Banner, Fullscreen }
-public enum Priority { Normal, Critical }
-public enum NotificationStatus { Scheduled, Delivering, Active, Completed, Cancelled }
-public enum DeliveryStatus { Pending, Delivered, Acknowledged }
-public enum Recurrence { None, Daily, WeekDays, Weekly, Monthly, Annual, Myself }
-
 public class Notification
 {
     public int Id { get; set; }

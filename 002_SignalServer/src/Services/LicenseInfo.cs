@@ -6,5 +6,5 @@ public class LicenseInfo
     public LicenseType? Type { get; set; }
     public DateOnly? Expiry { get; set; }
     public int TrialDaysLeft { get; set; }
-    public bool Active => State is LicenseState.Trial or LicenseState.Valid;
+    public bool Active => State is LicenseState.Trial or LicenseState.Licensed;
 }

@@ -31,7 +31,7 @@ public static class NotificationWriteService
         var targetIds = JsonSerializer.Serialize(req.TargetIds ?? new List<int>());
 
         // Одна запись.
-        if (plan.Mode == PlanMode.Single)
+        if (plan.Mode == PlanMode.Legacy)
         {
             var n = new Notification
             {
@@ -78,7 +78,7 @@ public static class NotificationWriteService
     {
         var n = await db.Notifications.FirstOrDefaultAsync(x => x.Id == id, ct);
         if (n == null) return new(Found: false, Ok: false, Error: null);
-        if (n.Status != Status.Scheduled)
+        if (n.Status != NotificationStatus.Scheduled)
             return new(Found: true, Ok: false, Error: "Можно менять только запланированные уведомления");
 
         // CustomDays — это серия; её нельзя назначить редактированием одной записи.
@@ -118,7 +118,7 @@ public static class NotificationWriteService
         // Атомарный перевод + захват числа затронутых строк.
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
-        IQueryable<Notification> q = db.Notifications.Where(x => x.Status == Status.Scheduled);
+        IQueryable<Notification> q = db.Notifications.Where(x => x.Status == NotificationStatus.Scheduled);
         q = anchor.SeriesId != null
             ? q.Where(x => x.SeriesId == anchor.SeriesId)
             : q.Where(x => x.Id == id);
@@ -130,7 +130,7 @@ public static class NotificationWriteService
             return new(Cancelled: 0, CancelledIds: ids, Title: anchor.Title);
         }
 
-        var affected = await q.ExecuteUpdateAsync(s => s.SetProperty(x => x.Status, Status.Cancelled), ct);
+        var affected = await q.ExecuteUpdateAsync(s => s.SetProperty(x => x.Status, NotificationStatus.Cancelled), ct);
 
         db.Events.Add(new EventLog
         {
