@@ -47,6 +47,7 @@ public class Program
         builder.Services.AddSingleton<OnlineLicenseClient>();
         builder.Services.AddSingleton<LicenseService>();
         builder.Services.AddHostedService<DiscoveryService>();
+        builder.Services.AddHostedService<DeliveryScheduler>();
         builder.Services.AddSignalR();
 
         var app = builder.Build();
