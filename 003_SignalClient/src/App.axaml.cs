@@ -113,7 +113,7 @@ public partial class App : Avalonia.Application
         _serverItem = new NativeMenuItem("Сервер: " + serverUrl) { IsEnabled = false };
         menu.Items.Add(_serverItem);
 
-        var icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Signal.Client/Assets/logo-dark-64.png")));
+        var icon = new WindowIcon(AssetLoader.Open(new Uri("avares://SignalClient/Assets/logo-dark-64.png")));
         _tray = new TrayIcon
         {
             Icon = icon,

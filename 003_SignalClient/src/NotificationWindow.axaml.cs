@@ -129,7 +129,7 @@ namespace Signal.Client
         private void LoadLogo(string? logoUrl)
         {
             // логотип по умолчанию (2.10, 8.3)
-            using var asset = AssetLoader.Open(new Uri("avares://Signal.Client/Assets/logo-dark-256.png"));
+            using var asset = AssetLoader.Open(new Uri("avares://SignalClient/Assets/logo-dark-256.png"));
             // The bundled logo is set synchronously first, so the image is never empty while a
             // remote one loads.
             LogoImage.Source = new Bitmap(asset);

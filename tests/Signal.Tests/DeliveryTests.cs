@@ -32,10 +32,6 @@ public class DeliveryTests(ServerFixture server)
         return (agent, await agent.Hub.InvokeAsync<string>("Register", machine, "user", key ?? server.ClientKey, secret));
     }
 
-    private async Task<int> DueNowAsync(HttpClient admin, string title, string targetType, int[] ids, string recurrence = "None") =>
-        (await Read(await admin.PostAsJsonAsync("/api/notifications", Note(title, DateTime.Now.AddSeconds(-1).ToString("s"),
-            new { targetType, targetIds = ids, recurrence })))).GetProperty("id").GetInt32();
-
     private async Task<JsonElement> WaitForAsync(HttpClient admin, int id, Func<JsonElement, bool> done)
     {
         for (var i = 0; ; i++)

@@ -142,4 +142,8 @@ public static class Api
         foreach (var p in extra?.GetType().GetProperties() ?? []) n[p.Name] = p.GetValue(extra);
         return n;
     }
+
+    public static async Task<int> DueNowAsync(HttpClient admin, string title, string targetType, int[] ids, string recurrence = "None") =>
+        (await Read(await admin.PostAsJsonAsync("/api/notifications", Note(title, DateTime.Now.AddSeconds(-1).ToString("s"),
+            new { targetType, targetIds = ids, recurrence })))).GetProperty("id").GetInt32();
 }
