@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace Signal.ServerSetup;
@@ -17,7 +18,7 @@ internal static class Program
     {
         Application.EnableVisualStyles();
         var installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), DisplayName);
-        var uninstall = args.Any(a => a.Contains("uninstall", StringComparison.OrdinalIgnoreCase));
+        var uninstall = args.Any(a => a.IndexOf("uninstall", StringComparison.OrdinalIgnoreCase) >= 0);
         try
         {
             if (uninstall) { Uninstall(installDir); return 0; }
@@ -85,7 +86,7 @@ internal static class Program
             var name = entry.FullName;
             // файлы app/ -> в dest/; appsettings.server.json -> в dest/
             var slash = name.IndexOf('/');
-            if (slash >= 0) name = name[(slash + 1)..];
+            if (slash >= 0) name = name.Substring(slash + 1);
             if (string.IsNullOrEmpty(name)) continue;
             var target = Path.Combine(dest, name.Replace('/', Path.DirectorySeparatorChar));
             if (entry.FullName.EndsWith("/"))
@@ -102,10 +103,16 @@ internal static class Program
 
     private static void Netsh(params string[] args) => Run("netsh", args);
     private static void Sc(params string[] args) => Run("sc.exe", args);
+    // Правила кавычек командной строки Windows: аргумент с пробелом или кавычкой — в кавычках,
+    // кавычки экранируются, обратные слэши перед ними удваиваются.
+    private static string Quote(string a) =>
+        a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? a
+            : "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
+
     private static void Run(string exe, string[] args)
     {
         var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
+        psi.Arguments = string.Join(" ", args.Select(Quote));
         try
         {
             using var p = Process.Start(psi);
