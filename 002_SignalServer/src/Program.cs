@@ -30,7 +30,7 @@ public class Program
 
         var config = builder.Configuration;
         var dbPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, config["Database"] ?? "signal.db"));
-        var dataDir = Path.GetDirectoryName(dbPath)!;
+        var dataDir = Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!).FullName;
 
         var https = TlsBootstrap.Ensure(config);
         var port = NetworkInfo.HttpPort(config);
