@@ -1,4 +1,4 @@
-using System.Net.Http.Json;
+using System.Diagnostics;
 using System.Threading.Channels;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -108,5 +108,37 @@ public class AgentConnectionTests(ServerFixture server)
         await received.Reader.ReadAsync(timeout.Token);
         await Read(await admin.PostAsync($"/api/notifications/{second}/cancel", null));
         Assert.Equal(second, await cancelled.Reader.ReadAsync(timeout.Token));
+    }
+
+    [Fact]
+    public async Task Agent_started_with_the_key_in_its_file_name_finds_the_server_and_connects()
+    {
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+        var build = Path.Combine(ServerFixture.Root, "003_SignalClient", "bin", configuration!, "net10.0");
+        var dir = Directory.CreateTempSubdirectory("signal-agent").FullName;
+        foreach (var f in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
+        {
+            var to = Path.Combine(dir, Path.GetRelativePath(build, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(f, to);
+        }
+        File.Delete(Path.Combine(dir, "config.json"));
+        var exe = Path.Combine(dir, $"SignalAgent-{server.ClientKey}");
+        File.Move(Path.Combine(dir, "SignalClient"), exe);
+        var psi = new ProcessStartInfo(exe) { WorkingDirectory = dir };
+        psi.Environment["SIGNAL_DISCOVERY_ADDRESS"] = "127.0.0.1";
+        using var agent = Process.Start(psi)!;
+        try
+        {
+            var connected = $"INFO Подключено к {server.Url}";
+            string Tail() => File.Exists(AgentLog.FilePath)
+                ? string.Join("\n", File.ReadLines(AgentLog.FilePath).SkipWhile(l => !l.Contains($"PID {agent.Id},"))) : "";
+            for (var i = 0; i < 120 && !Tail().Contains(connected); i++) await Task.Delay(250);
+            var log = Tail();
+            Assert.Contains("ключ установки задан", log);
+            Assert.Contains($"Сервер найден в сети: {server.Url}", log);
+            Assert.Contains(connected, log);
+        }
+        finally { agent.Kill(); }
     }
 }

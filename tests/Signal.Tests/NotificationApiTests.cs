@@ -73,6 +73,9 @@ public class NotificationApiTests(ServerFixture server)
         var pc = (await Read(await admin.GetAsync("/api/computers"))).EnumerateArray().Single(c => c.GetProperty("machineName").GetString() == name);
         Assert.Equal("Бухгалтерия", pc.GetProperty("groups")[0].GetProperty("name").GetString());
 
+        await Read(await admin.PutAsJsonAsync($"/api/computers/{pcId}", new { groupIds = Array.Empty<int>() }));
+        Assert.Equal(0, (await Read(await admin.GetAsync("/api/groups"))).EnumerateArray()
+            .Single(x => x.GetProperty("id").GetInt32() == group.GetProperty("id").GetInt32()).GetProperty("count").GetInt32());
         var status = await Read(await admin.GetAsync("/api/status"));
         Assert.True(status.GetProperty("online").GetInt32() >= 1);
         await Read(await admin.PostAsync($"/api/computers/{pcId}/reset", null));
