@@ -23,7 +23,6 @@ public sealed class ConnectionService
 
     private readonly string _clientKey;
     private readonly string _configuredUrl;
-    private readonly CancellationTokenSource _cts = new();
     private string _serverUrl;
     private HubConnection? _hub;
 
@@ -41,21 +40,17 @@ public sealed class ConnectionService
 
     public async Task StartAsync()
     {
-        while (!_cts.IsCancellationRequested && !await TryConnectAsync())
+        while (!await TryConnectAsync())
         {
-            try
-            {
-                await Task.Delay(RetryDelay, _cts.Token);
-                await RediscoverAsync();
-            }
-            catch (OperationCanceledException) { return; }
+            await Task.Delay(RetryDelay);
+            await RediscoverAsync();
         }
     }
 
     private async Task RediscoverAsync()
     {
         if (!string.IsNullOrWhiteSpace(_configuredUrl)) return;
-        var url = await ServerDiscovery.ResolveAsync("", _cts.Token);
+        var url = await ServerDiscovery.ResolveAsync("", CancellationToken.None);
         if (url == _serverUrl) return;
         _serverUrl = url;
         AgentLog.Info($"Сервер сменил адрес: {url}");
@@ -75,9 +70,9 @@ public sealed class ConnectionService
         hub.On<int>("CancelNotification", id => NotificationCancelled?.Invoke(id));
         try
         {
-            await hub.StartAsync(_cts.Token);
+            await hub.StartAsync();
             var secret = await hub.InvokeAsync<string>("Register", Environment.MachineName, Environment.UserName,
-                _clientKey, File.Exists(SecretPath) ? File.ReadAllText(SecretPath).Trim() : "", _cts.Token);
+                _clientKey, File.Exists(SecretPath) ? File.ReadAllText(SecretPath).Trim() : "");
             Directory.CreateDirectory(Path.GetDirectoryName(SecretPath)!);
             File.WriteAllText(SecretPath, secret);
             _hub = hub;
@@ -99,13 +94,9 @@ public sealed class ConnectionService
         AgentLog.Warn("Связь с сервером потеряна", error);
         ConnectionStateChanged?.Invoke(false);
         _hub = null;
-        try
-        {
-            await Task.Delay(RetryDelay, _cts.Token);
-            await RediscoverAsync();
-            _ = StartAsync();
-        }
-        catch (OperationCanceledException) { }
+        await Task.Delay(RetryDelay);
+        await RediscoverAsync();
+        _ = StartAsync();
     }
 
     /// <summary>True только если сервер принял подтверждение.</summary>
@@ -114,7 +105,7 @@ public sealed class ConnectionService
         try
         {
             if (_hub is not { State: HubConnectionState.Connected } hub) return false;
-            await hub.InvokeAsync("Acknowledge", deliveryId, _cts.Token);
+            await hub.InvokeAsync("Acknowledge", deliveryId);
             return true;
         }
         catch (Exception ex)
@@ -129,7 +120,7 @@ public sealed class ConnectionService
         try
         {
             if (_hub is { State: HubConnectionState.Connected } hub)
-                await hub.InvokeAsync("ConfirmDelivered", deliveryId, _cts.Token);
+                await hub.InvokeAsync("ConfirmDelivered", deliveryId);
         }
         catch (Exception ex)
         {
