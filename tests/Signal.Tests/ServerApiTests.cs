@@ -102,6 +102,12 @@ public class ServerApiTests(ServerFixture server)
         Assert.Contains("недействителен", await Error(await admin.PutAsJsonAsync("/api/license", new { key = "eyJ0eXBlIjoiUGVycGV0dWFsIn0.AAAA" })));
         Assert.Contains("ключ не найден", await Error(await admin.PostAsJsonAsync("/api/license/activate-online", new { key = "ABCD-EFGH" })));
         Assert.Equal("Trial", (await Read(await admin.GetAsync("/api/license"))).GetProperty("state").GetString());
+
+        // подменённый в базе ключ: лицензия недействительна, и рассылка запрещена
+        server.Db(db => { db.Settings.Add(new() { Key = "license.key", Value = "подделка" }); return db.SaveChanges(); });
+        Assert.Equal("Invalid", (await Read(await admin.GetAsync("/api/license"))).GetProperty("state").GetString());
+        Assert.Contains("Требуется лицензия", await Error(await admin.PostAsJsonAsync("/api/notifications", Note("Без лицензии")), HttpStatusCode.PaymentRequired));
+        server.Db(db => { db.Settings.Remove(db.Settings.Find("license.key")!); return db.SaveChanges(); });
     }
 
     [Fact]
