@@ -30,20 +30,13 @@ public static class NetworkInfo
     /// <summary>IPv4-адреса работающих интерфейсов; loopback — последним.</summary>
     public static List<string> LocalIPv4()
     {
-        try
-        {
-            return NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback)
-                .OrderBy(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback)
-                .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-                .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
-                .Select(a => a.Address.ToString())
-                .Distinct()
-                .ToList();
-        }
-        catch (NetworkInformationException)
-        {
-            return new List<string> { "127.0.0.1" };
-        }
+        return NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+            .OrderBy(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+            .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
+            .Select(a => a.Address.ToString())
+            .Distinct()
+            .ToList();
     }
 }
