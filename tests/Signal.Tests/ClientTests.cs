@@ -75,7 +75,7 @@ public class NotificationWindowTests
 [Collection("server")]
 public class AgentConnectionTests(ServerFixture server)
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task Agent_finds_the_server_registers_and_shows_acknowledges_and_drops_notices()
     {
         Environment.SetEnvironmentVariable("SIGNAL_DISCOVERY_ADDRESS", "127.0.0.1");
@@ -96,9 +96,17 @@ public class AgentConnectionTests(ServerFixture server)
         Assert.True(pc.IsOnline);
 
         var admin = await server.AdminAsync();
+        var png = new ByteArrayContent(File.ReadAllBytes(Path.Combine(ServerFixture.Root, "003_SignalClient", "Assets", "logo-dark-64.png")));
+        var logo = (await Read(await admin.PostAsync("/api/branding/logo", new MultipartFormDataContent { { png, "file", "logo.png" } }))).GetProperty("url").GetString();
         var id = await DueNowAsync(admin, "Агенту", "Computers", [pc.Id]);
         var dto = await received.Reader.ReadAsync(timeout.Token);
-        Assert.Equal((id, "Агенту", "Modal", "/assets/logo-dark-256.png"), (dto.NotificationId, dto.Title, dto.DisplayMode, dto.LogoUrl));
+        await Read(await admin.PostAsync("/api/branding/reset", null));
+        Assert.Equal((id, "Агенту", "Modal", logo), (dto.NotificationId, dto.Title, dto.DisplayMode, dto.LogoUrl));
+        dto.LogoUrl = server.Url + dto.LogoUrl;
+        var image = new NotificationWindow(dto, agent.AcknowledgeAsync).FindControl<Image>("LogoImage")!;
+        var bundled = image.Source;
+        for (var i = 0; i < 50 && image.Source == bundled; i++) await Task.Delay(100);
+        Assert.NotSame(bundled, image.Source); // загруженный логотип пришёл по HTTPS с самоподписанным сертификатом
         await agent.ConfirmDeliveredAsync(dto.DeliveryId);
         Assert.False(await agent.AcknowledgeAsync(dto.DeliveryId + 100_000));
         Assert.True(await agent.AcknowledgeAsync(dto.DeliveryId));
