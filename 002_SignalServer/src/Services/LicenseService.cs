@@ -21,8 +21,6 @@ public enum LicenseState
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum LicenseType { Perpetual, Term }
 
-public enum PlanMode { Legacy, Dates, Days }
-
 /// <summary>
 /// Лицензия: пробный период от первого запуска (TrialMarker), сегодняшняя дата — через ClockGuard,
 /// затем ключ. Ключ — «данные.подпись» (base64url): JSON {type, expiry}, подписанный ECDSA P-256

@@ -3,6 +3,8 @@ using Signal.Server.Models;
 
 namespace Signal.Server.Services;
 
+public enum PlanMode { Legacy, Dates, Days }
+
 /// <summary>
 /// Раскладывает запрос на вхождения: без дат и дней — одно уведомление на ScheduledAt (Legacy);
 /// даты × времена — серия (Dates); дни недели × времена — серия CustomDays (Days), где первый
