@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -42,14 +43,14 @@ internal static class Program
         if (!File.Exists(exe)) throw new FileNotFoundException("После распаковки не найден Signal.Server.exe");
 
         Netsh("advfirewall", "firewall", "delete", "rule", $"name=Signal {Port}");
-        Netsh("advfirewall", "firewall", "add", "rule", $"name=Signal {Port}", "dir=in", "action=allow", "protocol=TCP", $"localport={Port}");
+        Check(Netsh("advfirewall", "firewall", "add", "rule", $"name=Signal {Port}", "dir=in", "action=allow", "protocol=TCP", $"localport={Port}"), "Правило брандмауэра");
         Netsh("advfirewall", "firewall", "delete", "rule", $"name=Signal discovery {DiscoveryPort}");
-        Netsh("advfirewall", "firewall", "add", "rule", $"name=Signal discovery {DiscoveryPort}", "dir=in", "action=allow", "protocol=UDP", $"localport={DiscoveryPort}");
+        Check(Netsh("advfirewall", "firewall", "add", "rule", $"name=Signal discovery {DiscoveryPort}", "dir=in", "action=allow", "protocol=UDP", $"localport={DiscoveryPort}"), "Правило брандмауэра");
 
-        Sc("create", ServiceName, "binPath=", $"\"{exe}\"", "start=", "auto", "obj=", "LocalSystem", "DisplayName=", DisplayName);
-        Sc("description", ServiceName, "Signal - сервер централизованных уведомлений");
-        Sc("failure", ServiceName, "reset=", "60", "actions=", "restart/5000/restart/5000/restart/5000");
-        Sc("start", ServiceName);
+        Check(Sc("create", ServiceName, "binPath=", $"\"{exe}\"", "start=", "auto", "obj=", "LocalSystem", "DisplayName=", DisplayName), "Создание службы");
+        Check(Sc("description", ServiceName, "Signal - сервер централизованных уведомлений"), "Описание службы");
+        Check(Sc("failure", ServiceName, "reset=", "60", "actions=", "restart/5000/restart/5000/restart/5000"), "Перезапуск службы при сбое");
+        Check(Sc("start", ServiceName), "Запуск службы");
 
         MessageBox.Show(
             $"Signal Server {Application.ProductVersion.Split('+')[0]} установлен и запущен как служба Windows.\n\n" +
@@ -71,6 +72,8 @@ internal static class Program
     private static void StopAndDeleteService()
     {
         Sc("stop", ServiceName);
+        // файлы сервера заняты, пока служба не остановилась: ждём остановки (службы может и не быть)
+        try { using var sc = new ServiceController(ServiceName); sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)); } catch { }
         Thread.Sleep(2000);
         Sc("delete", ServiceName);
         Thread.Sleep(1000);
@@ -101,23 +104,30 @@ internal static class Program
         }
     }
 
-    private static void Netsh(params string[] args) => Run("netsh", args);
-    private static void Sc(params string[] args) => Run("sc.exe", args);
+    private static int Netsh(params string[] args) => Run("netsh", args);
+    private static int Sc(params string[] args) => Run("sc.exe", args);
+
+    // Код выхода не 0 (или утилита не запустилась) — шаг установки не выполнен.
+    private static void Check(int exitCode, string step)
+    {
+        if (exitCode != 0) throw new InvalidOperationException($"{step}: не выполнено (код {exitCode})");
+    }
+
     // Правила кавычек командной строки Windows: аргумент с пробелом или кавычкой — в кавычках,
     // кавычки экранируются, обратные слэши перед ними удваиваются.
     private static string Quote(string a) =>
         a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? a
             : "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
 
-    private static void Run(string exe, string[] args)
+    private static int Run(string exe, string[] args)
     {
         var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true };
         psi.Arguments = string.Join(" ", args.Select(Quote));
         try
         {
             using var p = Process.Start(psi);
-            p?.WaitForExit(20000);
+            return p != null && p.WaitForExit(20000) ? p.ExitCode : -1;
         }
-        catch { }
+        catch { return -1; }
     }
 }

@@ -8,12 +8,12 @@ public class InstallerTests
     private static readonly string Exe = Directory.GetFiles(Path.Combine(ServerFixture.Root, "001_SignalServerSetup", "bin"),
         "Signal.ServerSetup.exe", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTime).First();
 
-    private static async Task<(int code, string[] calls)> RunAsync(string dir, string args = "")
+    private static async Task<(int code, string[] calls)> RunAsync(string dir, string args = "", string? stubs = null)
     {
         var log = Path.Combine(dir, "calls.log");
         File.Delete(log);
         var psi = new ProcessStartInfo("mono", $"\"{Exe}\" {args}") { WorkingDirectory = dir };
-        psi.Environment["PATH"] = Path.Combine(ServerFixture.Root, "stubs") + ":" + psi.Environment["PATH"];
+        psi.Environment["PATH"] = (stubs != null ? stubs + ":" : "") + Path.Combine(ServerFixture.Root, "stubs") + ":" + psi.Environment["PATH"];
         psi.Environment["SIGNAL_STUB_LOG"] = log;
         using var p = Process.Start(psi)!;
         // окно с сообщением закрывается клавишей Enter
@@ -64,5 +64,13 @@ public class InstallerTests
         (code, calls) = await RunAsync(dir);
         Assert.Equal(1, code);
         Assert.DoesNotContain(calls, c => c.StartsWith("sc.exe [create]"));
+
+        // служба не запустилась (sc.exe start вернул ошибку) — сообщение об ошибке и код 1, а не «установлен и запущен»
+        File.Delete(target);
+        var failing = Directory.CreateTempSubdirectory("signal-sc").FullName;
+        File.WriteAllText(Path.Combine(failing, "sc.exe"), "#!/usr/bin/env bash\n[ \"$1\" != start ]\n");
+        File.SetUnixFileMode(Path.Combine(failing, "sc.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        (code, _) = await RunAsync(dir, stubs: failing);
+        Assert.Equal(1, code);
     }
 }
