@@ -215,7 +215,7 @@ public static class ApiEndpoints
                 .Where(d => d.Notification.ScheduledAt >= weekAgo && d.Notification.Status != NotificationStatus.Cancelled)
                 .ToListAsync();
             var confirmRate = recent.Count == 0 ? 100.0
-                : Math.Round(100.0 * recent.Count(d => d.Status != default(DeliveryStatus)) / recent.Count, 1);
+                : Math.Round(100.0 * recent.Count(d => d.Status == DeliveryStatus.Acknowledged) / recent.Count, 1);
 
             // календарь: прошлый, текущий и следующий месяц
             var monthStart = new DateTime(now.Year, now.Month, 1).AddMonths(-1);
@@ -454,8 +454,8 @@ public static class ApiEndpoints
 
         api.MapPost("/groups", async (GroupRequest req, AppDb db) =>
         {
-            var g = new Group { Name = req.Name.Trim(), Description = req.Description.Trim() };
-            g.Computers = await db.Computers.Where(c => req.ComputerIds.Contains(c.Id)).ToListAsync();
+            var g = new Group { Name = req.Name.Trim(), Description = (req.Description ?? "").Trim() };
+            g.Computers = await db.Computers.Where(c => (req.ComputerIds ?? new()).Contains(c.Id)).ToListAsync();
             db.Groups.Add(g);
             await db.SaveChangesAsync();
             return Results.Ok(new { id = g.Id });
@@ -466,8 +466,8 @@ public static class ApiEndpoints
             var g = await db.Groups.Include(x => x.Computers).FirstOrDefaultAsync(x => x.Id == id);
             if (g == null) return Results.NotFound();
             g.Name = req.Name.Trim();
-            g.Description = req.Description.Trim();
-            g.Computers = await db.Computers.Where(c => req.ComputerIds.Contains(c.Id)).ToListAsync();
+            g.Description = (req.Description ?? "").Trim();
+            g.Computers = await db.Computers.Where(c => (req.ComputerIds ?? new()).Contains(c.Id)).ToListAsync();
             await db.SaveChangesAsync();
             return Results.Ok();
         });
@@ -543,6 +543,9 @@ public static class ApiEndpoints
 
         api.MapPut("/settings", async (SettingsRequest req, AppDb db, AdminTokenStore tokens) =>
         {
+            if (req.OrgName != null)
+                await UpsertSettingAsync(db, "orgName", req.OrgName);
+
             if (!string.IsNullOrWhiteSpace(req.AdminPassword))
             {
                 await UpsertSettingAsync(db, "adminPasswordHash", PasswordHasher.Hash(req.AdminPassword));
@@ -551,9 +554,6 @@ public static class ApiEndpoints
                 tokens.RevokeAll();
                 return Results.Ok(new { passwordChanged = true });
             }
-
-            if (req.OrgName != null)
-                await UpsertSettingAsync(db, "orgName", req.OrgName);
 
             await db.SaveChangesAsync();
             return Results.Ok(new { passwordChanged = false });
@@ -683,7 +683,7 @@ public static class ApiEndpoints
         List<string>? ScheduledTimes = null,
         List<string>? ScheduledDates = null,
         List<int>? DaysOfWeek = null);
-    public record GroupRequest(string Name, string Description, List<int> ComputerIds);
+    public record GroupRequest(string Name, string? Description, List<int>? ComputerIds);
     public record TemplateRequest(string Name, string Title, string Body, DisplayMode DisplayMode, Priority Priority);
     public record ComputerUpdateRequest(List<int> GroupIds);
     public record SettingsRequest(string? AdminPassword, string? OrgName);
