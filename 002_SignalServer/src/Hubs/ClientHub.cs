@@ -13,26 +13,34 @@ public static class ConnectionRegistry
 {
     private static readonly ConcurrentDictionary<string, int> ByConnection = new();
     private static readonly ConcurrentDictionary<int, ConcurrentDictionary<string, byte>> ByComputer = new();
+    // Добавление и удаление — под одной блокировкой: иначе соединение может попасть в набор ПК, который как раз удаляют.
+    private static readonly object Gate = new();
 
     public static IReadOnlyDictionary<string, int> Connections => ByConnection;
 
     public static void Add(string connectionId, int computerId)
     {
-        ByConnection[connectionId] = computerId;
-        ByComputer.GetOrAdd(computerId, _ => new()).TryAdd(connectionId, 0);
+        lock (Gate)
+        {
+            ByConnection[connectionId] = computerId;
+            ByComputer.GetOrAdd(computerId, _ => new()).TryAdd(connectionId, 0);
+        }
     }
 
     public static bool Remove(string connectionId, out int computerId, out bool wasLast)
     {
-        wasLast = false;
-        if (!ByConnection.TryRemove(connectionId, out computerId)) return false;
-        if (ByComputer.TryGetValue(computerId, out var set))
+        lock (Gate)
         {
-            set.TryRemove(connectionId, out _);
-            if (set.IsEmpty) { ByComputer.TryRemove(computerId, out _); wasLast = true; }
+            wasLast = false;
+            if (!ByConnection.TryRemove(connectionId, out computerId)) return false;
+            if (ByComputer.TryGetValue(computerId, out var set))
+            {
+                set.TryRemove(connectionId, out _);
+                if (set.IsEmpty) { ByComputer.TryRemove(computerId, out _); wasLast = true; }
+            }
+            else wasLast = true;
+            return true;
         }
-        else wasLast = true;
-        return true;
     }
 
     public static int? ComputerOf(string connectionId)
