@@ -23,7 +23,7 @@ public class DiscoveryService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
-        UdpClient udp;
+        UdpClient? udp = null;
         try
         {
             udp = new UdpClient();
@@ -35,6 +35,7 @@ public class DiscoveryService : BackgroundService
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Не удалось запустить UDP-обнаружение (порт занят?)");
+            udp?.Dispose();
             return;
         }
         while (!ct.IsCancellationRequested)
