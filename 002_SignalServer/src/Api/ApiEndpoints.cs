@@ -454,7 +454,7 @@ public static class ApiEndpoints
 
         api.MapPost("/groups", async (GroupRequest req, AppDb db) =>
         {
-            var g = new Group { Name = req.Name.Trim(), Description = (req.Description ?? "").Trim() };
+            var g = new Group { Name = req.Name.Trim(), Description = Clean(req.Description) };
             g.Computers = await db.Computers.Where(c => (req.ComputerIds ?? new()).Contains(c.Id)).ToListAsync();
             db.Groups.Add(g);
             await db.SaveChangesAsync();
@@ -466,7 +466,7 @@ public static class ApiEndpoints
             var g = await db.Groups.Include(x => x.Computers).FirstOrDefaultAsync(x => x.Id == id);
             if (g == null) return Results.NotFound();
             g.Name = req.Name.Trim();
-            g.Description = (req.Description ?? "").Trim();
+            g.Description = Clean(req.Description);
             g.Computers = await db.Computers.Where(c => (req.ComputerIds ?? new()).Contains(c.Id)).ToListAsync();
             await db.SaveChangesAsync();
             return Results.Ok();
