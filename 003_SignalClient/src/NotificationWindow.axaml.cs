@@ -23,8 +23,8 @@ namespace Signal.Client
 {
     /// <summary>
     /// Модальное окно поверх всех окон: пользователь должен ознакомиться
-    /// и нажать «Ознакомлен» — окно нельзя закрыть иначе (Esc/крестик). (2.3)
-    /// Вид — логотип вверху и подпись «Calrovex.dev» внизу. (2.10)
+    /// и нажать «Ознакомлен» — окно нельзя закрыть иначе (Esc/крестик).
+    /// Вид — логотип вверху и подпись «Calrovex.dev» внизу.
     /// </summary>
     public partial class NotificationWindow : Window
     {
@@ -55,7 +55,7 @@ namespace Signal.Client
             TitleText.Text = dto.Title;
             BodyText.Text = dto.Body;
             // Отображаемая организация — из названия бренда дашборда (фавикон/имя),
-            // иначе стандартная подпись продукта (2.10, без захардкода «FenviDex»).
+            // иначе стандартная подпись продукта (без захардкода «FenviDex»).
             OrgLabel.Text = string.IsNullOrWhiteSpace(dto.OrgName) ? "Система уведомлений Signal" : dto.OrgName;
             // A UTC time is shown in the machine's zone, e.g. 09:00 UTC becomes 12:00 at UTC+3;
             // Local or Unspecified values are shown unchanged.
@@ -128,7 +128,7 @@ namespace Signal.Client
 
         private void LoadLogo(string? logoUrl)
         {
-            // логотип по умолчанию (2.10, 8.3)
+            // логотип по умолчанию
             using var asset = AssetLoader.Open(new Uri("avares://SignalClient/Assets/logo-dark-256.png"));
             // The bundled logo is set synchronously first, so the image is never empty while a
             // remote one loads.
@@ -154,7 +154,7 @@ namespace Signal.Client
         }
 
         // -------------------------------------------------------------
-        // Блокировка закрытия без подтверждения (2.3)
+        // Блокировка закрытия без подтверждения
         // -------------------------------------------------------------
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -209,7 +209,7 @@ namespace Signal.Client
             // stays open.
             if (!ok)
             {
-                // без связи — окно продолжает висеть, пока не подтвердят (2.3)
+                // без связи — окно продолжает висеть, пока не подтвердят
                 AckBtn.IsEnabled = true;
                 AckLabel.Text = "Повторить подтверждение";
                 HintText.Text = "Нет связи с сервером. Проверьте подключение и нажмите ещё раз.";
