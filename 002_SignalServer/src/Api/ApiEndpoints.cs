@@ -670,7 +670,7 @@ public static class ApiEndpoints
             daysOfWeek = n.DaysOfWeekMask is int mask && DaysOfWeekMask.IsValid(mask) ? DaysOfWeekMask.ToIsoDays(mask) : null,
             seriesCount = n.SeriesId == null ? 1 : await db.Notifications.CountAsync(x => x.SeriesId == n.SeriesId),
             recipients,
-            total = n.Deliveries.Count(d => d.Status != default(DeliveryStatus)),
+            total = n.Deliveries.Count(d => d.Status != DeliveryStatus.Pending),
             confirmed = n.Deliveries.Count(d => d.Status == DeliveryStatus.Acknowledged),
             targeted = n.Deliveries.Count
         };
