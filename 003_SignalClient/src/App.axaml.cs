@@ -191,7 +191,7 @@ public partial class App : Avalonia.Application
         // key taken from the file name takes priority over the config's clientKey.
         var url = "";
         var clientKey = KeyFromFileName();
-        var configPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "config.json");
+        var configPath = System.IO.Path.Combine(AppContext.BaseDirectory, "config.json");
         try
         {
             if (System.IO.File.Exists(configPath))
@@ -222,9 +222,9 @@ public partial class App : Avalonia.Application
             // underscore also works and case is ignored; fewer than 16 hex digits, or anything
             // after them, gives an empty key.
             var name = System.IO.Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "");
-            var m = System.Text.RegularExpressions.Regex.Match(
+            var m = Regex.Match(
                 name, @"(?:agent|client|signal)[-_]([0-9A-Fa-f]{16,})$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
             // Any failure returns an empty key, so the config's clientKey is used instead.
             return m.Success ? m.Groups[1].Value : "";
         }

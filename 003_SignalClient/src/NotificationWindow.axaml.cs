@@ -59,7 +59,7 @@ namespace Signal.Client
             OrgLabel.Text = string.IsNullOrWhiteSpace(dto.OrgName) ? "Система уведомлений Signal" : dto.OrgName;
             // A UTC time is shown in the machine's zone, e.g. 09:00 UTC becomes 12:00 at UTC+3;
             // Local or Unspecified values are shown unchanged.
-            var local = dto.ScheduledAt.Kind == System.DateTimeKind.Utc ? dto.ScheduledAt.ToLocalTime() : dto.ScheduledAt;
+            var local = dto.ScheduledAt.Kind == DateTimeKind.Utc ? dto.ScheduledAt.ToLocalTime() : dto.ScheduledAt;
             TimeText.Text = local.ToString("dd.MM.yyyy HH:mm");
             if (!string.IsNullOrWhiteSpace(dto.BrandName)) BrandFooter.Text = dto.BrandName!;
 

@@ -41,7 +41,7 @@ public static class SecurityBootstrap
 public static class TlsBootstrap
 {
     /// <summary>True, если HTTPS можно включить (сертификат найден или выпущен).</summary>
-    public static bool Ensure(Microsoft.Extensions.Configuration.IConfiguration config)
+    public static bool Ensure(IConfiguration config)
     {
         if (!string.IsNullOrWhiteSpace(config["Https:CertPath"])
             && File.Exists(config["Https:CertPath"]))
@@ -77,26 +77,26 @@ public static class TlsBootstrap
     private static byte[] Generate(string password)
     {
         using var rsa = RSA.Create(2048);
-        var req = new System.Security.Cryptography.X509Certificates.CertificateRequest(
+        var req = new CertificateRequest(
             "CN=Signal Server",
             rsa,
-            System.Security.Cryptography.HashAlgorithmName.SHA256,
-            System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+            HashAlgorithmName.SHA256,
+            RSASignaturePadding.Pkcs1);
 
-        var san = new System.Security.Cryptography.X509Certificates.SubjectAlternativeNameBuilder();
+        var san = new SubjectAlternativeNameBuilder();
         san.AddDnsName("localhost");
         try { san.AddDnsName(Environment.MachineName); } catch { }
         foreach (var ip in NetworkInfo.LocalIPv4())
-            try { san.AddIpAddress(System.Net.IPAddress.Parse(ip)); } catch { }
-        san.AddIpAddress(System.Net.IPAddress.Loopback);
+            try { san.AddIpAddress(IPAddress.Parse(ip)); } catch { }
+        san.AddIpAddress(IPAddress.Loopback);
         req.CertificateExtensions.Add(san.Build());
-        req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509BasicConstraintsExtension(false, false, 0, true));
-        req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509KeyUsageExtension(System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature | System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyEncipherment, true));
-        req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509EnhancedKeyUsageExtension(new System.Security.Cryptography.OidCollection { new System.Security.Cryptography.Oid("1.3.6.1.5.5.7.3.1") }, false));
+        req.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+        req.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
+        req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
 
-        var nb = System.DateTimeOffset.UtcNow.AddDays(-1);
+        var nb = DateTimeOffset.UtcNow.AddDays(-1);
         using var cert = req.CreateSelfSigned(nb, nb.AddYears(10));
-        return cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, password);
+        return cert.Export(X509ContentType.Pfx, password);
     }
 }
 
